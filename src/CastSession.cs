@@ -113,13 +113,13 @@ namespace LinkTV
             byte[] start = new byte[5];
             try
             {
-                while (ReadFully(start))
+                while (H264Preview.ReadFrame(stream, start))
                 {
                     int length = start[1] << 24 | start[2] << 16 | start[3] << 8 | start[4];
                     // A set top bit reads as negative and is refused with the oversized ones.
                     if (length < 0 || length > MaxPayloadBytes) break;
                     byte[] payload = new byte[length];
-                    if (!ReadFully(payload)) break;
+                    if (!H264Preview.ReadFrame(stream, payload)) break;
                     if (start[0] == TelevisionPicture && preview != null && length > 1)
                     {
                         byte[] accessUnit = new byte[length - 1];
@@ -135,21 +135,6 @@ namespace LinkTV
             catch (IOException) { }
             catch (ObjectDisposedException) { }
             End();
-        }
-
-        /// <summary>
-        /// False when the TV closes the connection before the buffer is full.
-        /// </summary>
-        private bool ReadFully(byte[] buffer)
-        {
-            int filled = 0;
-            while (filled < buffer.Length)
-            {
-                int read = stream.Read(buffer, filled, buffer.Length - filled);
-                if (read == 0) return false;
-                filled += read;
-            }
-            return true;
         }
 
         private static void WriteBigEndian(byte[] target, int offset, long value, int count)

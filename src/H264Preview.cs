@@ -263,7 +263,7 @@ namespace LinkTV
         /// <summary>
         /// Returns false only on end of stream; a partial frame at the end is discarded.
         /// </summary>
-        static bool ReadFrame(Stream pipe, byte[] buffer)
+        internal static bool ReadFrame(Stream pipe, byte[] buffer)
         {
             int filled = 0;
             while (filled < buffer.Length)
