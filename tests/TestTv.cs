@@ -56,16 +56,13 @@ namespace LinkTV.Tests
             stream.Write(new[] { type, (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length }, 0, 5);
         }
 
-        public bool ReadFully(byte[] buffer)
+        /// <summary>
+        /// Reads as the PC does; a read that times out counts as closed.
+        /// </summary>
+        private bool ReadFully(byte[] buffer)
         {
-            int filled = 0, read;
-            try
-            {
-                while (filled < buffer.Length && (read = stream.Read(buffer, filled, buffer.Length - filled)) > 0)
-                    filled += read;
-            }
+            try { return H264Preview.ReadFrame(stream, buffer); }
             catch (IOException) { return false; }
-            return filled == buffer.Length;
         }
 
         public void Dispose() { Client.Close(); }
