@@ -152,17 +152,9 @@ namespace LinkTV {
             int height = Math.Max(2, ((int)(bounds.Height * ratio)) & ~1);
             string size = width.ToString(CultureInfo.InvariantCulture) + ":"
                 + height.ToString(CultureInfo.InvariantCulture);
-            string deviceName = screen.DeviceName;
-            int number;
-            // Turns a name such as \\.\DISPLAY2 into zero-based output index 1; any other form
-            // falls back to output 0.
-            int outputIndex = deviceName.StartsWith(
-                "\\\\.\\DISPLAY",
-                StringComparison.OrdinalIgnoreCase)
-                && Int32.TryParse(deviceName.Substring(11), out number)
-                && number >= 1
-                ? number - 1
-                : 0;
+            // DXGI lists the output that shows the primary desktop first, so the primary screen is
+            // output 0 whatever its display number, e.g. \\.\DISPLAY2.
+            int outputIndex = 0;
             string gpuCapture = "-f lavfi -i ddagrab=output_idx="
                 + outputIndex
                 + ":framerate=60:draw_mouse=1:dup_frames=1 ";
