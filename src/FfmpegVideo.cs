@@ -137,8 +137,7 @@ namespace LinkTV {
             CancellationToken stop,
             Action<int, int, int> begin,
             Action<long, bool, byte[]> send) {
-            Screen screen = Screen.PrimaryScreen;
-            Rectangle bounds = screen.Bounds;
+            Rectangle bounds = Screen.PrimaryScreen.Bounds;
             // Portrait screens are fitted to 1080x1920 rather than 1920x1080.
             bool landscape = bounds.Width >= bounds.Height;
             double ratio = Math.Min(
@@ -157,10 +156,10 @@ namespace LinkTV {
             int outputIndex = 0;
             string gpuCapture = "-f lavfi -i ddagrab=output_idx="
                 + outputIndex
-                + ":framerate=60:draw_mouse=1:dup_frames=1 ";
+                + ":framerate=" + DesktopFps + ":draw_mouse=1:dup_frames=1 ";
             string gpuSize = "-vf hwdownload,format=bgra,scale=" + size
                 + ":flags=fast_bilinear,format=nv12 ";
-            string gdiCapture = "-f gdigrab -framerate 60 -draw_mouse 1 "
+            string gdiCapture = "-f gdigrab -framerate " + DesktopFps + " -draw_mouse 1 "
                 + "-offset_x " + bounds.X
                 + " -offset_y " + bounds.Y
                 + " -video_size " + bounds.Width + "x" + bounds.Height
