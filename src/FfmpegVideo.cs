@@ -41,13 +41,13 @@ namespace LinkTV {
         public static Installation FindInstallation() {
             HashSet<string> seen = new HashSet<string>(
                 StringComparer.OrdinalIgnoreCase);
-            foreach (string configuredCandidate in Candidates()) {
-                if (!File.Exists(configuredCandidate)) {
+            foreach (string rawCandidate in Candidates()) {
+                if (!File.Exists(rawCandidate)) {
                     continue;
                 }
                 // Paths are normalised and compared ignoring case, so the same file reached
                 // through PATH twice is probed once.
-                string candidate = Path.GetFullPath(configuredCandidate);
+                string candidate = Path.GetFullPath(rawCandidate);
                 if (!seen.Add(candidate)) {
                     continue;
                 }
@@ -305,8 +305,8 @@ namespace LinkTV {
         internal sealed class AnnexBReader {
             private readonly MemoryStream pending = new MemoryStream();
             private readonly MemoryStream picture = new MemoryStream();
-            private byte[] sequence;
-            private byte[] parameters;
+            private byte[] sequenceParameters;
+            private byte[] pictureParameters;
             private bool hasPicture;
             private bool keyFrame;
 
@@ -373,9 +373,9 @@ namespace LinkTV {
                     byte[] nal = new byte[end - marker];
                     Buffer.BlockCopy(data, marker, nal, 0, nal.Length);
                     if (type == 7) {
-                        sequence = nal;
+                        sequenceParameters = nal;
                     } else {
-                        parameters = nal;
+                        pictureParameters = nal;
                     }
                     return;
                 }
@@ -393,9 +393,9 @@ namespace LinkTV {
             private void Publish(Action<bool, byte[]> publish) {
                 // A key frame seen before both SPS and PPS is dropped, because nothing is
                 // published for it.
-                if (keyFrame && sequence != null && parameters != null) {
+                if (keyFrame && sequenceParameters != null && pictureParameters != null) {
                     byte[] key = new byte[
-                        picture.Length + sequence.Length + parameters.Length];
+                        picture.Length + sequenceParameters.Length + pictureParameters.Length];
                     if (key.Length > FfmpegVideo.MaxAccessUnitBytes) {
                         throw new InvalidDataException(
                             "FFmpeg H.264 key frame exceeded the LinkTV frame bound.");
@@ -412,18 +412,18 @@ namespace LinkTV {
                         prefix = Math.Max(0, prefix);
                     }
                     Buffer.BlockCopy(data, 0, key, 0, prefix);
-                    Buffer.BlockCopy(sequence, 0, key, prefix, sequence.Length);
+                    Buffer.BlockCopy(sequenceParameters, 0, key, prefix, sequenceParameters.Length);
                     Buffer.BlockCopy(
-                        parameters,
+                        pictureParameters,
                         0,
                         key,
-                        prefix + sequence.Length,
-                        parameters.Length);
+                        prefix + sequenceParameters.Length,
+                        pictureParameters.Length);
                     Buffer.BlockCopy(
                         data,
                         prefix,
                         key,
-                        prefix + sequence.Length + parameters.Length,
+                        prefix + sequenceParameters.Length + pictureParameters.Length,
                         (int)picture.Length - prefix);
                     publish(true, key);
                 } else if (!keyFrame) {
@@ -453,14 +453,14 @@ namespace LinkTV {
         internal static Process Start(
             string executable,
             string arguments,
-            bool input) {
+            bool redirectInput) {
             Process process = new Process();
             process.StartInfo = new ProcessStartInfo(
                 executable,
                 "-hide_banner -nostdin -loglevel error " + arguments) {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                RedirectStandardInput = input,
+                RedirectStandardInput = redirectInput,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
