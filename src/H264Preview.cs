@@ -39,8 +39,7 @@ namespace LinkTV
             this.width = width;
             this.height = height;
             this.display = display;
-            Thread worker = new Thread(Decode) { IsBackground = true, Name = "LinkTV H.264 input" };
-            worker.Start();
+            new Thread(Decode) { IsBackground = true, Name = "LinkTV H.264 input" }.Start();
         }
 
         /// <summary>

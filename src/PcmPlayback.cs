@@ -204,16 +204,16 @@ namespace LinkTV
 
         private sealed class WaveOutput : IDisposable
         {
-            private readonly System.Threading.WaitHandle[] signals;
+            private readonly WaitHandle[] signals;
             // Signalled by the device when a buffer completes; waited on
             // together with the worker's wake-up event.
             private readonly ManualResetEvent progress = new ManualResetEvent(false);
             private readonly WaveBuffer[] buffers = new WaveBuffer[DeviceBufferCount];
             private IntPtr handle;
 
-            public WaveOutput(System.Threading.WaitHandle work)
+            public WaveOutput(WaitHandle work)
             {
-                signals = new System.Threading.WaitHandle[] { work, progress };
+                signals = new WaitHandle[] { work, progress };
                 WaveFormat format = new WaveFormat {
                     FormatTag = 1, Channels = 2, SamplesPerSecond = 44100u,
                     AverageBytesPerSecond = 176400u, BlockAlign = 4, BitsPerSample = 16, ExtraBytes = 0
@@ -260,7 +260,7 @@ namespace LinkTV
             public void WaitForProgress()
             {
                 // Bounded wait covers a missed signal without busy-spinning.
-                System.Threading.WaitHandle.WaitAny(signals, 30);
+                WaitHandle.WaitAny(signals, 30);
                 progress.Reset();
             }
 
