@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -109,7 +110,7 @@ namespace LinkTV
 
         private void FindTelevisions()
         {
-            var lastSeen = new System.Collections.Generic.Dictionary<IPAddress, Observation>();
+            var lastSeen = new Dictionary<IPAddress, Observation>();
             Stopwatch elapsed = Stopwatch.StartNew();
             long nextAnnouncement = 0;
 
